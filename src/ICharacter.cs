@@ -1,0 +1,6 @@
+public interface ICharacter
+{
+    CharacterData CharacterData { get; }
+
+    CombatStanceData ActiveCombatStance { get; }
+}

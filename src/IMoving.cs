@@ -1,0 +1,10 @@
+using UnityEngine;
+
+public interface IMoving
+{
+    UnitMovementHandler MovementHandler { get; }
+
+    Vector2 MoveDirection { get; }
+
+    float Velocity { get; }
+}

@@ -1,0 +1,8 @@
+using UnityEngine;
+
+public interface ISpriteGraphics
+{
+    SpriteGraphicsHandler GraphicsHandler { get; }
+
+    float xVelocity { get; }
+}

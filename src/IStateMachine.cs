@@ -1,0 +1,4 @@
+public interface IStateMachine
+{
+    StateMachineHandler StateMachineHandler { get; }
+}
