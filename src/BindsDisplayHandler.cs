@@ -68,49 +68,49 @@ public sealed class BindsDisplayHandler
 
     private void UpdateNormalAttackDisplayedBind()
     {
-        var key = _bindingsData.ActionBindings[(int)BindingsData.Actions.NormalAttack].Binding;
+        var key = _bindingsData.ActionBindings[(int)BindingsData.Actions.Ability_NormalAttack].Binding;
         _bindTexts[(int)BoundAction.NormalAttack].text = GetKeySetup(key);
     }
 
     private void UpdateSecondaryAbilityDisplayedBind()
     {
-        var key = _bindingsData.ActionBindings[(int)BindingsData.Actions.Secondary].Binding;
+        var key = _bindingsData.ActionBindings[(int)BindingsData.Actions.Ability_Secondary].Binding;
         _bindTexts[(int)BoundAction.Secondary].text = GetKeySetup(key);
     }
 
     private void UpdateActiveAbility1DisplayedBind()
     {
-        var key = _bindingsData.ActionBindings[(int)BindingsData.Actions.ActiveAbility1].Binding;
+        var key = _bindingsData.ActionBindings[(int)BindingsData.Actions.Ability_ActiveAbility1].Binding;
         _bindTexts[(int)BoundAction.ActiveAbility1].text = GetKeySetup(key);
     }
 
     private void UpdateActiveAbility2DisplayedBind()
     {
-        var key = _bindingsData.ActionBindings[(int)BindingsData.Actions.ActiveAbility2].Binding;
+        var key = _bindingsData.ActionBindings[(int)BindingsData.Actions.Ability_ActiveAbility2].Binding;
         _bindTexts[(int)BoundAction.ActiveAbility2].text = GetKeySetup(key);
     }
 
     private void UpdateStanceSwitchDisplayedBind()
     {
-        var key = _bindingsData.ActionBindings[(int)BindingsData.Actions.StanceSwitchActiveAbility].Binding;
+        var key = _bindingsData.ActionBindings[(int)BindingsData.Actions.Ability_StanceSwitchActiveAbility].Binding;
         _bindTexts[(int)BoundAction.StanceSwitchActiveAbility].text = GetKeySetup(key);
     }
 
     private void UpdateUltimateAbilityDisplayedBind()
     {
-        var key = _bindingsData.ActionBindings[(int)BindingsData.Actions.UltimateActiveAbility].Binding;
+        var key = _bindingsData.ActionBindings[(int)BindingsData.Actions.Ability_UltimateActiveAbility].Binding;
         _bindTexts[(int)BoundAction.UltimateActiveAbility].text = GetKeySetup(key);
     }
 
     private void UpdateInventoryDisplayedBind()
     {
-        var key = _bindingsData.ActionBindings[(int)BindingsData.Actions.Inventory].Binding;
+        var key = _bindingsData.ActionBindings[(int)BindingsData.Actions.MenuToggle_Inventory].Binding;
         _bindTexts[(int)BoundAction.Inventory].text = GetKeySetup(key);
     }
 
     private void UpdateLevelUpDisplayedBind()
     {
-        var key = _bindingsData.ActionBindings[(int)BindingsData.Actions.LevelUp].Binding;
+        var key = _bindingsData.ActionBindings[(int)BindingsData.Actions.MenuToggle_LevelUp].Binding;
         _bindTexts[(int)BoundAction.LevelUp].text = GetKeySetup(key);
     }
 }

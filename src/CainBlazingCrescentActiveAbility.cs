@@ -211,7 +211,7 @@ public sealed class CainBlazingCrescentActiveAbility : BaseActiveAbility
 
         OnInterrupted += cancelStep;
 
-        DelayedCallback abilityEndedCallback = new(Time.fixedTime + step.Duration, repeat: true);
+        DelayedCallback abilityEndedCallback = new(Time.fixedTime + step.Duration, typeFixed: true);
         abilityEndedCallback.OnTriggered += cancelStep;
     }
 
@@ -335,7 +335,7 @@ public sealed class CainBlazingCrescentActiveAbility : BaseActiveAbility
                 
                 if(charged)
                 {
-                    hitUnit.TryApplyDamage(roundedFireDamageMultiplier, DamageTypesHandler.DamageType.Fire, ignoreDelay: true);
+                    hitUnit.TryApplyDamage(roundedFireDamageMultiplier, DamageTypesHandler.DamageType.Fire, skipEffect: true);
                 }
             }
         }

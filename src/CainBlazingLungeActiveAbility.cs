@@ -195,7 +195,7 @@ public class CainBlazingLungeActiveAbility : BaseActiveAbility
 
         float duration = step.Duration;
 
-        DelayedCallback abilityEndedCallback = new(Time.fixedTime + duration, repeat: true);
+        DelayedCallback abilityEndedCallback = new(Time.fixedTime + duration, typeFixed: true);
         abilityEndedCallback.OnTriggered += cancelStep;
     }
 
@@ -326,7 +326,7 @@ public class CainBlazingLungeActiveAbility : BaseActiveAbility
 
                 if(charged)
                 {
-                    hitUnit.TryApplyDamage(roundedFireDamageMultiplier, DamageTypesHandler.DamageType.Fire, ignoreDelay: true);
+                    hitUnit.TryApplyDamage(roundedFireDamageMultiplier, DamageTypesHandler.DamageType.Fire, skipEffect: true);
                 }
             }
         }

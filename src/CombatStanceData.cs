@@ -67,7 +67,7 @@ public sealed class CombatStanceData : ScriptableObject
             () => PlayerCharacterHandler.Singleton != null,
             () =>
             {
-                ICharacter owner = PlayerCharacterHandler.Singleton;
+                PlayerCharacterHandler owner = PlayerCharacterHandler.Singleton;
 
                 if (NormalAttack != null) NormalAttack.SetOwner(owner);
                 if (SecondaryAbility != null) SecondaryAbility.SetOwner(owner);

@@ -12,7 +12,7 @@ public sealed class DelayedCallback
 
     public event Action OnTriggered;
 
-    public DelayedCallback(float timeTrigger, bool typeFixed)
+    public DelayedCallback(float timeTrigger, bool typeFixed = false)
     {
         TimeTrigger = timeTrigger;
         TypeFixed = typeFixed;

@@ -9,21 +9,21 @@ public sealed class KeyboardHandler : DeviceHandler
         get
         {
             float x = 0;
-            if (Input.GetKey(BindingsData.Singleton.ActionBindings[(int)BindingsData.Actions.Left].Binding))
+            if (Input.GetKey(BindingsData.Singleton.ActionBindings[(int)BindingsData.Actions.MoveLeft].Binding))
             {
                 x--;
             }
-            if (Input.GetKey(BindingsData.Singleton.ActionBindings[(int)BindingsData.Actions.Right].Binding))
+            if (Input.GetKey(BindingsData.Singleton.ActionBindings[(int)BindingsData.Actions.MoveRight].Binding))
             {
                 x++;
             }
 
             float y = 0;
-            if (Input.GetKey(BindingsData.Singleton.ActionBindings[(int)BindingsData.Actions.Up].Binding))
+            if (Input.GetKey(BindingsData.Singleton.ActionBindings[(int)BindingsData.Actions.MoveUp].Binding))
             {
                 y++;
             }
-            if (Input.GetKey(BindingsData.Singleton.ActionBindings[(int)BindingsData.Actions.Down].Binding))
+            if (Input.GetKey(BindingsData.Singleton.ActionBindings[(int)BindingsData.Actions.MoveDown].Binding))
             {
                 y--;
             }

@@ -69,7 +69,7 @@ public sealed class NPCPoolHandler
             GameObject.transform.position = position;
 
             // Throws when the unit lacks INPC, after Reset and the move have already happened.
-            if (Unit is not INPC)
+            if (Unit is not global::INPC)
             {
                 throw new System.Exception($"{Unit} does not implement {nameof(INPC)}!");
             }

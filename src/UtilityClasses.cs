@@ -1,7 +1,7 @@
 using System;
 using UnityEngine;
 
-public static class UtilityClasses
+namespace UtilityClasses
 {
     public delegate bool BoolExpression();
 
