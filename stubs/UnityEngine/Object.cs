@@ -92,7 +92,11 @@ namespace UnityEngine
 
         public GameObject gameObject => _gameObject;
         public Transform transform => _gameObject.transform;
-        public string tag => _gameObject.tag;
+        public string tag
+        {
+            get => _gameObject.tag;
+            set => _gameObject.tag = value;
+        }
 
         public bool CompareTag(string tag) => _gameObject.CompareTag(tag);
         public T GetComponent<T>() => _gameObject.GetComponent<T>();
