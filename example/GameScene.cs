@@ -18,6 +18,7 @@ namespace Example
         public PlayerCharacterHandler Player { get; private set; }
         public SpriteRenderer PlayerSprite { get; private set; }
         public CombatStanceData MainStance { get; private set; }
+        public Font Font { get; private set; }
         public Camera Camera { get; private set; }
         public RectTransform Viewport { get; private set; }
         public TextMeshProUGUI TimerLabel { get; private set; }
@@ -55,7 +56,8 @@ namespace Example
             Set(GameSystems, "EnemySpawningHandler", BuildEnemySpawning());
             Set(GameSystems, "_locationData", BuildLocation());
             var fonts = new FontsHandler();
-            Set(fonts, "_fonts", new[] { new Font { name = "PixelFont", material = Material("PixelFont") } });
+            Font = new Font { name = "PixelFont", material = Material("PixelFont") };
+            Set(fonts, "_fonts", new[] { Font });
             Set(GameSystems, "FontsHandler", fonts);
 
             Sun = Component<Light>("Sun");
