@@ -26,6 +26,7 @@ public class EnemyTests
         }
 
         Assert.InRange(seen.Count, 3, 4);
+        TestScene.Hold(0.2f);
         foreach (var npc in seen)
         {
             var type = scene.EnemyTypes.Single(t => t.Name == npc.NPCData.Name);
