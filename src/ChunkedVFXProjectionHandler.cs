@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using UnityEngine.VFX;
 using UnityEngine;
 
@@ -238,6 +239,9 @@ public sealed class ChunkedVFXProjectionHandler : MonoBehaviour
 
     private void WriteChunksToJSON()
     {
+        var container = new UtilityClasses.ArrayContainer<VFXProjectionChunk>(_chunksRenderQueue.ToArray());
+
+        File.WriteAllText(Path.Combine(Application.dataPath, gameObject.name + ".json"), JsonUtility.ToJson(container));
     }
 
     private void InitializeVFXGraph()
