@@ -46,7 +46,7 @@ public sealed class CombatHandler
     /// </summary>
     public IEnumerable<Unit> ActiveUnits { get { return _pushQueue; } }
 
-    private Queue<Unit> _pushQueue;
+    private Queue<Unit> _pushQueue = new Queue<Unit>();
     private const int _unitsUpdateClusterSize = 50;
     #endregion
 
