@@ -41,7 +41,6 @@ namespace UnityEngine
         {
             var component = (Component)Activator.CreateInstance(componentType, true);
             component._gameObject = this;
-            component.name = name;
             _components.Add(component);
             if (component is MonoBehaviour behaviour)
             {

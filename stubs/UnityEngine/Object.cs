@@ -10,7 +10,24 @@ namespace UnityEngine
     {
         [NonSerialized] internal bool _destroyed;
 
-        public string name { get; set; }
+        private string _name;
+
+        /// <summary>A component's name is its GameObject's.</summary>
+        public string name
+        {
+            get => this is Component component && component._gameObject != null ? component._gameObject.name : _name;
+            set
+            {
+                if (this is Component component && component._gameObject != null)
+                {
+                    component._gameObject.name = value;
+                }
+                else
+                {
+                    _name = value;
+                }
+            }
+        }
 
         public static bool operator ==(Object a, Object b)
         {
