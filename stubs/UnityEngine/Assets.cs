@@ -17,7 +17,6 @@ namespace UnityEngine.VFX
         [NonSerialized] private readonly Dictionary<int, object> _values = new Dictionary<int, object>();
 
         public bool isPlaying { get; private set; }
-        public int reinitCount { get; private set; }
 
         public void SetInt(int nameID, int value) => _values[nameID] = value;
         public void SetInt(string name, int value) => SetInt(Shader.PropertyToID(name), value);
@@ -31,11 +30,7 @@ namespace UnityEngine.VFX
         public void Play() => isPlaying = true;
 
         /// <summary>Restarts the effect from its current values.</summary>
-        public void Reinit()
-        {
-            reinitCount++;
-            isPlaying = true;
-        }
+        public void Reinit() => isPlaying = true;
     }
 }
 

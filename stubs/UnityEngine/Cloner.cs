@@ -55,7 +55,6 @@ namespace UnityEngine
             map[original] = copy;
             map[original.transform] = copy.transform;
             copy.tag = original.tag;
-            copy.layer = original.layer;
             copy.SetActive(original.activeSelf);
             copy.transform.localPosition = original.transform.localPosition;
             copy.transform.localRotation = original.transform.localRotation;

@@ -27,7 +27,6 @@ namespace UnityEngine
 
         public Transform transform { get; }
         public string tag { get; set; } = "Untagged";
-        public int layer { get; set; }
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => !_destroyed && _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 

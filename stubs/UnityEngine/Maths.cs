@@ -22,8 +22,6 @@ namespace UnityEngine
         public Color(float r, float g, float b) : this(r, g, b, 1f) { }
 
         public static Color white => new Color(1f, 1f, 1f, 1f);
-        public static Color black => new Color(0f, 0f, 0f, 1f);
-        public static Color clear => new Color(0f, 0f, 0f, 0f);
 
         public static Color Lerp(Color a, Color b, float t)
         {
@@ -42,7 +40,6 @@ namespace UnityEngine
     {
         public const float PI = (float)Math.PI;
         public const float Deg2Rad = PI / 180f;
-        public const float Rad2Deg = 180f / PI;
 
         public static float Abs(float f) => Math.Abs(f);
         public static float Sqrt(float f) => (float)Math.Sqrt(f);
@@ -121,8 +118,6 @@ namespace UnityEngine
         private static System.Random _random = new System.Random();
 
         public static void InitState(int seed) => _random = new System.Random(seed);
-
-        public static float value => (float)_random.NextDouble();
 
         /// <summary>Both ends included.</summary>
         public static float Range(float minInclusive, float maxInclusive)
