@@ -71,8 +71,8 @@ namespace UnityEngine
         }
 
         public static T[] FindObjectsOfType<T>() where T : Object
-            => PlayerLoop.Behaviours.Concat(PlayerLoop.GameObjects.SelectMany(gameObject => gameObject.Components))
-                .Distinct().OfType<T>().Where(found => found is Component component && component.gameObject.activeInHierarchy).ToArray();
+            => PlayerLoop.GameObjects.Where(gameObject => gameObject.activeInHierarchy)
+                .SelectMany(gameObject => gameObject.Components).OfType<T>().ToArray();
 
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, false);
 
