@@ -187,8 +187,6 @@ public class MeleeNPC : Unit, IMoving, ISpriteGraphics, INPC
         InitializeUnitData();
         InitializeModules();
         InitializeBehaviour();
-
-        TryChooseTarget();
     }
 
     protected override void InitializeUnitData()

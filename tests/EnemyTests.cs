@@ -58,9 +58,10 @@ public class EnemyTests
     {
         var scene = TestScene.Load();
         TestScene.Hold(3f);
+        Assert.Equal(new[] { -0.5f, 0.5f }, Active(scene).Select(npc => npc.Target.Offset.x).Distinct().OrderBy(x => x));
         var distances = Active(scene).ToDictionary(npc => npc, npc => Vector3.Distance(npc.transform.position, scene.Player.transform.position));
 
-        TestScene.Hold(1f);
+        TestScene.Hold(2f);
         foreach (var (npc, before) in distances)
         {
             Assert.True(Vector3.Distance(npc.transform.position, scene.Player.transform.position) < before - 1f);
