@@ -1,7 +1,8 @@
 // The scene's environment: a flat terrain whose grass is projected in chunks, trees on a jittered grid with
 // their leaves VFX, a grove whose leaves are projected in chunks from a baked set that ships in Baked/, and
-// pooled bushes placed near the player; and what the screen shows of it. Write mode writes its chunks JSON
-// to Application.dataPath, pointed here at a folder in the build's output, which git does not track.
+// pooled bushes placed near the player; and what the screen shows of it. Write mode writes its chunks JSON,
+// texture fields JSON and raw texture data to Application.dataPath, pointed here at a folder in the build's
+// output, which git does not track.
 using System;
 using System.IO;
 using System.Linq;
@@ -87,7 +88,7 @@ namespace Example
             if (!_bakeLeaves)
             {
                 string Baked(string file) => Path.Combine(BakedFolder, "LeavesProjection" + file);
-                ReadBaked(LeavesProjection, File.ReadAllText(Baked(".json")), File.ReadAllText(Baked(".fields.json")), File.ReadAllBytes(Baked(".positions.bytes")), File.ReadAllBytes(Baked(".normals.bytes")));
+                ReadBaked(LeavesProjection, File.ReadAllText(Baked(".json")), File.ReadAllText(Baked(".fields.json")), TextureNames.Select(texture => File.ReadAllBytes(Baked($".{texture}.bytes"))).ToArray());
             }
 
             LeavesChunks(LeavesProjection, Grove, new Vector2(-10f, -10f), new Vector2(10f, 10f), new Vector2(10f, 10f));

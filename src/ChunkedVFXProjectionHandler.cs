@@ -234,6 +234,8 @@ public sealed class ChunkedVFXProjectionHandler : MonoBehaviour
             {
                 graph.SetTexture(_texturePropertyIDs[i], textures[i]);
             }
+
+            File.WriteAllBytes(Path.Combine(Application.dataPath, gameObject.name + "." + _texturePropertiesNames[i] + ".bytes"), textures[i].GetRawTextureData());
         }
     }
 
@@ -285,6 +287,8 @@ public sealed class ChunkedVFXProjectionHandler : MonoBehaviour
         int globalDepth = (int) (instancesData.Count / (float) _textureLimit) + 1;
 
         jsonContainer.globalDepth = globalDepth;
+
+        File.WriteAllText(Path.Combine(Application.dataPath, gameObject.name + ".fields.json"), JsonUtility.ToJson(jsonContainer));
 
         foreach (var graph in _vfxGraphs)
         {

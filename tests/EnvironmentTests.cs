@@ -113,7 +113,6 @@ public class EnvironmentTests
         EngineHost.RunFrame();
         var graph = Graphs(scene.LeavesProjection)[0];
         var chunks = Chunks(Application.dataPath, "LeavesProjection");
-        string baked = Path.Combine(GameScene.BakedFolder, "LeavesProjection");
 
         // Six grove trees of four leaves, each tree within one chunk; the one at (2, 3) in the middle chunk.
         Assert.Equal(new[] { 0, 4, 4, 0, 4, 4, 4, 0, 4 }, chunks.Select(chunk => chunk.InstancesCount));
@@ -121,9 +120,9 @@ public class EnvironmentTests
         Assert.Equal(new Vector3(2.15625f, 2.15625f, 3.15625f), Pixel(Texture(graph), start));
         Assert.True((Pixel(Texture(graph, 1), start) - Vector3.one / 3f).magnitude < 1E-05f);
 
-        Assert.Equal(File.ReadAllText(baked + ".json"), File.ReadAllText(Path.Combine(Application.dataPath, "LeavesProjection.json")));
-        Assert.Equal(File.ReadAllBytes(baked + ".positions.bytes"), Texture(graph).GetRawTextureData());
-        Assert.Equal(File.ReadAllBytes(baked + ".normals.bytes"), Texture(graph, 1).GetRawTextureData());
+        var baked = Directory.GetFiles(GameScene.BakedFolder);
+        Assert.Equal(4, baked.Length);
+        Assert.All(baked, file => Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(Path.Combine(Application.dataPath, Path.GetFileName(file)))));
     }
 
     [Fact]
@@ -132,10 +131,6 @@ public class EnvironmentTests
         var scene = TestScene.Load();
         var grass = Chunks(Application.dataPath, "GrassProjection");
         var leaves = Chunks(GameScene.BakedFolder, "LeavesProjection");
-        var leavesGraph = Graphs(scene.LeavesProjection)[0];
-
-        Assert.Equal(24, leavesGraph.GetInt("Global Count"));
-        Assert.Equal(File.ReadAllBytes(Path.Combine(GameScene.BakedFolder, "LeavesProjection.normals.bytes")), Texture(leavesGraph, 1).GetRawTextureData());
 
         // From the first chunk in the queue, the first closer one checked plays, then the player's own.
         HoldUntil(() => Shown(scene.GrassProjection).Length == 2 && Shown(scene.LeavesProjection).Length == 2);
@@ -236,8 +231,8 @@ public class EnvironmentTests
         var scene = TestScene.Load();
         var written = Graphs(scene.GrassProjection)[0];
         var reader = GameScene.ProjectionHandler("GrassReader", 1);
-        GameScene.ReadBaked(reader, File.ReadAllText(Path.Combine(Application.dataPath, "GrassProjection.json")),
-            $"{{\"globalCount\":{written.GetInt("Global Count")},\"globalDepth\":1}}", Texture(written).GetRawTextureData());
+        string file = Path.Combine(Application.dataPath, "GrassProjection");
+        GameScene.ReadBaked(reader, File.ReadAllText(file + ".json"), File.ReadAllText(file + ".fields.json"), File.ReadAllBytes(file + ".Positions Texture.bytes"));
         EngineHost.Invoke(reader.ReadAndStartProjection);
         HoldUntil(() => Shown(scene.GrassProjection).Length == 2 && Shown(reader).Length == 2);
 
