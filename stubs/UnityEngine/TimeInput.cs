@@ -7,13 +7,14 @@ namespace UnityEngine
 {
     public static class Time
     {
-        private static float _time;
+        private static double _time;
+        private static double _fixedTime;
         private static float _deltaTime;
         private static bool _inFixedStep;
 
-        public static float time => _inFixedStep ? fixedTime : _time;
+        public static float time => _inFixedStep ? fixedTime : (float)_time;
         public static float deltaTime => _inFixedStep ? fixedDeltaTime : _deltaTime;
-        public static float fixedTime { get; private set; }
+        public static float fixedTime => (float)_fixedTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
 
         internal static void StartFrame(float deltaTime)
@@ -24,7 +25,7 @@ namespace UnityEngine
 
         internal static void StartFixedStep()
         {
-            fixedTime += fixedDeltaTime;
+            _fixedTime += fixedDeltaTime;
             _inFixedStep = true;
         }
 
@@ -34,7 +35,7 @@ namespace UnityEngine
         {
             _time = 0f;
             _deltaTime = 0f;
-            fixedTime = 0f;
+            _fixedTime = 0f;
         }
     }
 
