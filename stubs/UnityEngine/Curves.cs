@@ -34,8 +34,6 @@ namespace UnityEngine
             _keys = keys.OrderBy(key => key.time).ToArray();
         }
 
-        public Keyframe[] keys => _keys.ToArray();
-
         /// <summary>A straight line: both keys' tangents are its slope.</summary>
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
         {

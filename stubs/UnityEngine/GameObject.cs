@@ -11,8 +11,6 @@ namespace UnityEngine
         private readonly List<Component> _components = new List<Component>();
         private bool _activeSelf = true;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name, params Type[] components)
         {
             this.name = name;

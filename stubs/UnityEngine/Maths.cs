@@ -122,10 +122,6 @@ namespace UnityEngine
         /// <summary>Both ends included.</summary>
         public static float Range(float minInclusive, float maxInclusive)
             => minInclusive + (maxInclusive - minInclusive) * (float)(_random.Next(0, 16777217) / 16777216.0);
-
-        /// <summary>The maximum is excluded.</summary>
-        public static int Range(int minInclusive, int maxExclusive)
-            => maxExclusive > minInclusive ? _random.Next(minInclusive, maxExclusive) : minInclusive;
     }
 
     public struct Ray
@@ -147,16 +143,7 @@ namespace UnityEngine
     {
         public Rect(float x, float y, float width, float height)
         {
-            this.x = x;
-            this.y = y;
-            this.width = width;
-            this.height = height;
         }
-
-        public float x;
-        public float y;
-        public float width;
-        public float height;
     }
 
     [Serializable]
@@ -167,7 +154,6 @@ namespace UnityEngine
         public int value;
 
         public static implicit operator int(LayerMask mask) => mask.value;
-        public static implicit operator LayerMask(int value) => new LayerMask { value = value };
 
         /// <summary>Names that no layer has add nothing, as in Unity.</summary>
         public static int GetMask(params string[] layerNames)

@@ -51,7 +51,6 @@ namespace UnityEngine
     {
         public Collider collider { get; internal set; }
         public Vector3 point { get; internal set; }
-        public float distance { get; internal set; }
     }
 
     public static class Physics
@@ -123,7 +122,7 @@ namespace UnityEngine
 
                 if (TryEnter(ray, collider.Min, collider.Max, out float distance) && distance <= maxDistance)
                 {
-                    results[count++] = new RaycastHit { collider = collider, point = ray.GetPoint(distance), distance = distance };
+                    results[count++] = new RaycastHit { collider = collider, point = ray.GetPoint(distance) };
                 }
             }
 

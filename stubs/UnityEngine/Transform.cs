@@ -15,11 +15,7 @@ namespace UnityEngine
 
         internal IReadOnlyList<Transform> Children => _children;
 
-        public Transform parent
-        {
-            get => _parent;
-            set => SetParent(value);
-        }
+        public Transform parent => _parent;
 
         public int childCount => _children.Count;
 
