@@ -43,7 +43,7 @@ namespace Example
             keys = new KeyCode[0];
             seconds = 0f;
             var parts = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            if (parts.Length != 2 || !float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out seconds) || seconds <= 0f)
+            if (parts.Length != 2 || !float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out seconds) || !float.IsFinite(seconds) || seconds <= 0f)
             {
                 return false;
             }
@@ -57,7 +57,7 @@ namespace Example
             keys = new KeyCode[names.Length];
             for (int i = 0; i < names.Length; i++)
             {
-                if (!Enum.TryParse(names[i], out keys[i]) || int.TryParse(names[i], out _))
+                if (!Enum.TryParse(names[i], out keys[i]) || int.TryParse(names[i], out _) || names[i].Contains(','))
                 {
                     return false;
                 }
