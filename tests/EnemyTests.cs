@@ -32,7 +32,7 @@ public class EnemyTests
             var type = scene.EnemyTypes.Single(t => t.Name == npc.NPCData.Name);
             Assert.NotSame(type, npc.NPCData);
             Assert.InRange(npc.Health, Mathf.RoundToInt(type.BaseHealth * 0.9f), Mathf.RoundToInt(type.BaseHealth * 1.1f));
-            Assert.Same(CombatHandler.Singleton.ActiveUnits.First(unit => unit == npc), npc);
+            Assert.Contains(npc, CombatHandler.Singleton.ActiveUnits);
         }
     }
 
