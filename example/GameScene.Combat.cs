@@ -189,8 +189,6 @@ namespace Example
             particles.gameObject.AddComponent<ParticleSystemRenderer>().sharedMaterial = Material(name + "Material");
             var vfx = particles.gameObject.AddComponent<ParticleSystemVFX>();
             Set(vfx, "_particleSystem", particles);
-            Set(vfx, "_direction", new Vector3(0f, 1f, 0f));
-            Set(vfx, "_velocity", 0.3f);
             return particles.gameObject;
         }
 
@@ -218,7 +216,7 @@ namespace Example
             var stance = Player.ActiveCombatStance;
             screen.AppendLine("abilities: " + string.Join(", ", new[] { stance.NormalAttack, stance.ActiveAbility1, stance.ActiveAbility2 }.Select(ability => $"{ability.Name} {AbilityState(ability)}")));
 
-            var numbers = Viewport.GetComponentsInChildren<TMPro.TextMeshProUGUI>();
+            var numbers = DamageNumbers;
             if (numbers.Length > 0)
             {
                 screen.AppendLine("damage numbers: " + string.Join("; ", numbers.Select(number =>

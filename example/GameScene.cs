@@ -2,6 +2,7 @@
 // their serialized fields before Awake as scene loading does, and wakes GameSystems first (its script
 // execution order in the Unity project), then the rest. Public, so tests can build the same scene.
 using System.Collections.Generic;
+using System.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -28,7 +29,9 @@ namespace Example
         public Transform CloudShadows { get; private set; }
         public NPCData[] EnemyTypes { get; private set; }
         public List<MeleeNPC> NPCs { get; } = new List<MeleeNPC>();
-        public Dictionary<DamageTypesHandler.DamageType, Color> DamageColors { get; } = new Dictionary<DamageTypesHandler.DamageType, Color>();
+
+        /// <summary>The damage numbers shown: the canvas's active labels but the timer.</summary>
+        public TextMeshProUGUI[] DamageNumbers => Viewport.parent.GetComponentsInChildren<TextMeshProUGUI>().Where(label => label != TimerLabel).ToArray();
 
         /// <summary>Inactive holder of the prefabs: they are in no scene, as Unity's assets are not.</summary>
         private Transform _prefabs;
@@ -163,7 +166,6 @@ namespace Example
             for (int i = 0; i < colors.Length; i++)
             {
                 var type = (DamageTypesHandler.DamageType)i;
-                DamageColors[type] = colors[i];
                 Set(damageTypes, $"{type}DamageColor", colors[i]);
                 Set(damageTypes, $"{type}DamageIcon", Sprite($"icon_{type}"));
             }
@@ -179,7 +181,7 @@ namespace Example
             Set(damageNumbers, "_canvas", canvas.GetComponent<Canvas>());
             Set(damageNumbers, "_viewport", Viewport);
             Set(damageNumbers, "_poolCapacity", 32);
-            Set(damageNumbers, "_parent", Viewport);
+            Set(damageNumbers, "_parent", canvas);
             Set(damageNumbers, "_damageNumberPrefab", damageNumber.gameObject);
             Set(damageNumbers, "_yFadeCurve", new AnimationCurve(new Keyframe(0f, 0f, 0f, 2f), new Keyframe(1f, 1f, 0f, 0f)));
             Set(damageNumbers, "_alphaFadeCurve", new AnimationCurve(new Keyframe(0f, 1f), new Keyframe(0.5f, 1f), new Keyframe(1f, 0f)));

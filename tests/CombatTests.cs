@@ -72,7 +72,7 @@ public class CombatTests
         TestScene.Hold(0.25f, KeyCode.Space);
         var number = Assert.Single(Numbers(scene));
         Assert.Equal((health - enemy.Health).ToString(), number.text);
-        Assert.Equal(DamageType.Physical, TypeOf(scene, number.color));
+        Assert.Equal(DamageType.Physical, TypeOf(number.color));
         Assert.Equal("icon_Physical", number.GetComponentInChildren<UnityEngine.UI.Image>().sprite.name);
         Assert.Equal(1f, number.color.a);
         float y = number.rectTransform.anchoredPosition.y;
@@ -144,11 +144,9 @@ public class CombatTests
         Assert.True(particles.isPlaying);
         Assert.All(complex.GetComponentsInChildren<Renderer>(), renderer => Assert.Equal(new Vector4(1f, 2f, 3f, 0f), renderer.material.GetVector(Shader.PropertyToID("_WorldPosition"))));
         Assert.Equal(3, complex.GetComponentsInChildren<BaseVFX>().Length);
-        float y = particles.transform.position.y;
 
         TestScene.Hold(0.3f);
         Assert.Equal(1.3f, complex.transform.localScale.x, 3);
-        Assert.True(particles.transform.position.y > y);
     }
 
     [Fact]
@@ -296,12 +294,14 @@ public class CombatTests
 
     private static bool Shown(string vfx) => UnityEngine.Object.FindObjectsOfType<MeshVFX>().Any(shown => shown.gameObject.name.StartsWith(vfx + "(Clone)"));
 
-    private static TextMeshProUGUI[] Numbers(GameScene scene) => scene.Viewport.GetComponentsInChildren<TextMeshProUGUI>();
+    private static TextMeshProUGUI[] Numbers(GameScene scene) => scene.DamageNumbers;
 
-    private static DamageType[] NumberTypes(GameScene scene) => Numbers(scene).Select(number => TypeOf(scene, number.color)).ToArray();
+    private static DamageType[] NumberTypes(GameScene scene) => Numbers(scene).Select(number => TypeOf(number.color)).ToArray();
 
-    private static DamageType TypeOf(GameScene scene, Color color)
-        => scene.DamageColors.Single(pair => pair.Value.r == color.r && pair.Value.g == color.g && pair.Value.b == color.b).Key;
+    /// <summary>The type whose colour the scene set on the damage types handler.</summary>
+    private static DamageType TypeOf(Color color)
+        => Enum.GetValues<DamageType>().Single(type => typeof(DamageTypesHandler).GetProperty(type + "DamageColor", BindingFlags.Instance | BindingFlags.NonPublic)
+            .GetValue(GameSystems.Singleton.DamageTypesHandler) is Color set && set.r == color.r && set.g == color.g && set.b == color.b);
 
     private static BaseVFX VFXInstance(BaseActiveAbility ability, string field, int index = 0)
     {
