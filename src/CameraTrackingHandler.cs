@@ -64,6 +64,10 @@ public sealed class CameraTrackingHandler
 
 	private void UpdateCameraPosition()
 	{
+		if (_trackedObjects.Count == 0)
+		{
+			return;
+		}
 		Vector3 trackingPosition = GetTrackedPosition();
 		Vector3 newVirtualWorldPosition = Vector3.Slerp(_virtualCameraPosition, trackingPosition, 3f * Time.deltaTime);
 		if (_deadZoneActive && CameraInsideDeadZone(_camera.transform.position, trackingPosition) && ExternalOffset == Vector3.zero)

@@ -59,6 +59,12 @@ public class SessionTests
 
         TestScene.Hold(3f);
         Assert.InRange(scene.Camera.transform.position.x - start.x, scene.Player.transform.position.x - 0.3f, scene.Player.transform.position.x + 0.3f);
+
+        var held = scene.Camera.transform.position;
+        EngineHost.Invoke(() => CameraHandler.Singleton.TrackingHandler.RemoveTracking(scene.Player.transform));
+        TestScene.Hold(0.5f, KeyCode.RightArrow);
+        Assert.Equal(held, scene.Camera.transform.position);
+        Assert.Empty(TestScene.Errors);
     }
 
     [Fact]
