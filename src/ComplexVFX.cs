@@ -36,6 +36,11 @@ using UnityEngine.Serialization;
                 State.StateUpdateEvent scaleUpdate = null;
                 scaleUpdate = () =>
                 {
+                    if (this == null)
+                    {
+                        GameSystems.Singleton.StateMachineHandler.TryGetState("GameCycle").OnUpdate -= scaleUpdate;
+                        return;
+                    }
                     elapsedTime += Time.deltaTime;
                     float weight = elapsedTime / _scaleAnimationDuration < 1 ? elapsedTime / _scaleAnimationDuration : 1;
                     ScaleAnimation(weight);

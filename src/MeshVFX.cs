@@ -84,6 +84,11 @@ public sealed class MeshVFX : BaseVFX
             State.StateUpdateEvent scaleUpdate = null;
             scaleUpdate = () =>
             {
+                if (this == null)
+                {
+                    GameSystems.Singleton.StateMachineHandler.TryGetState("GameCycle").OnUpdate -= scaleUpdate;
+                    return;
+                }
                 elapsedTime += Time.deltaTime;
                 float weight = elapsedTime / _scaleAnimationDuration < 1 ? elapsedTime / _scaleAnimationDuration : 1;
                 ScaleAnimation(weight);
@@ -119,6 +124,11 @@ public sealed class MeshVFX : BaseVFX
 
         void PlayFrame(int frame)
         {
+            if (this == null)
+            {
+                return;
+            }
+
             if (frame == frames.Length)
             {
                 if (looped)

@@ -147,6 +147,12 @@ public class CombatTests
 
         TestScene.Hold(0.3f);
         Assert.Equal(1.3f, complex.transform.localScale.x, 3);
+
+        EngineHost.Invoke(complex.Play);
+        TestScene.Hold(0.1f);
+        EngineHost.Invoke(() => UnityEngine.Object.Destroy(complex.gameObject));
+        TestScene.Hold(1f);
+        Assert.Empty(TestScene.Errors);
     }
 
     [Fact]

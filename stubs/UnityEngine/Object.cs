@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine: Object, ScriptableObject, Component, Behaviour and MonoBehaviour, with
-// Unity's "fake null" for destroyed objects, Destroy, FindObjectsOfType and Instantiate.
+// Unity's "fake null" for destroyed objects (a destroyed component's transform throws), Destroy, FindObjectsOfType and Instantiate.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -101,12 +101,17 @@ namespace UnityEngine
         public static T CreateInstance<T>() where T : ScriptableObject => (T)Activator.CreateInstance(typeof(T), true);
     }
 
+    public sealed class MissingReferenceException : Exception
+    {
+        public MissingReferenceException(string message) : base(message) { }
+    }
+
     public class Component : Object
     {
         [NonSerialized] internal GameObject _gameObject;
 
         public GameObject gameObject => _gameObject;
-        public Transform transform => _gameObject.transform;
+        public Transform transform => _destroyed ? throw new MissingReferenceException($"The {GetType().Name} has been destroyed but you are still trying to access it.") : _gameObject.transform;
         public string tag
         {
             get => _gameObject.tag;
