@@ -100,8 +100,8 @@ public sealed class GrassVFXChunksGenerator : MonoBehaviour
                     {
                         var UV = GetUVPosition(hit.point);
 
-                        int terrainTextureX = Mathf.RoundToInt(UV.x * alphamapWidth);
-                        int terrainTextureY = Mathf.RoundToInt(UV.y * alphamapHeight);
+                        int terrainTextureX = Mathf.Min(Mathf.RoundToInt(UV.x * alphamapWidth), alphamapWidth - 1);
+                        int terrainTextureY = Mathf.Min(Mathf.RoundToInt(UV.y * alphamapHeight), alphamapHeight - 1);
 
                         var alpha = _terrain.terrainData.GetAlphamaps(terrainTextureX, terrainTextureY, 1, 1);
                         // float[0, 0, i] : 0 - x dimension, 0 - y dimension, i - texture layer

@@ -163,14 +163,15 @@ public class EnvironmentTests
     {
         TestScene.Load();
         // Blades at x -1, 0 and 1 read texels 1, 2 and 3: grass (layer 1) the heaviest though under half, then outweighed.
+        // The blade on the far edge, x 2, reads the last texel, 3.
         var terrain = GameScene.BuildTerrain("Meadow", new Vector3(4f, 0f, 4f), GameScene.Alphamap(4, 4, (x, y) => x == 2 ? new[] { 0.55f, 0.45f, 0f } : new[] { 0.3f, 0.4f, 0.3f }));
         var handler = GameScene.ProjectionHandler("Meadow", 1);
-        GameScene.GrassChunks(handler, terrain, 1, new Vector2(-1.5f, 0f), new Vector2(0.5f, 0f), new Vector2(10f, 10f), Vector2.one, Vector2.zero);
+        GameScene.GrassChunks(handler, terrain, 1, new Vector2(-1.5f, 0f), new Vector2(1.5f, 0f), new Vector2(10f, 10f), Vector2.one, Vector2.zero);
         TestScene.Hold(0.1f);
 
         var graph = Graphs(handler)[0];
-        Assert.Equal(2, graph.GetInt("Global Count"));
-        Assert.Equal(new[] { new Vector3(-1f, 0f, 0f), new Vector3(1f, 0f, 0f) }, new[] { Pixel(Texture(graph), 0), Pixel(Texture(graph), 1) });
+        Assert.Equal(3, graph.GetInt("Global Count"));
+        Assert.Equal(new[] { new Vector3(-1f, 0f, 0f), new Vector3(1f, 0f, 0f), new Vector3(2f, 0f, 0f) }, Enumerable.Range(0, 3).Select(i => Pixel(Texture(graph), i)));
     }
 
     [Fact]
