@@ -306,7 +306,7 @@ public class CainBlazingLungeActiveAbility : BaseActiveAbility
                 roundedFireDamageMultiplier = 1;
             }
             
-            float piercingDamageMultiplier = damage * UtilityMethods.Remap(charge, _minChargeToRelease, _maxCharge, _chargeToPiercingDamageMultiplierMap.x, _chargeToPiercingDamageMultiplierMap.y);
+            float piercingDamageMultiplier = damage * UtilityMethods.Remap(charge, _minChargeToRelease, _maxCharge, _chargeToPiercingDamageMultiplierMap.x, _chargeToPiercingDamageMultiplierMap.y) * damageMultiplier;
             
             int roundedFireDamage = Mathf.CeilToInt(piercingDamageMultiplier);
 

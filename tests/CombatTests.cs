@@ -169,6 +169,14 @@ public class CombatTests
         Assert.InRange(damage[0], 8, 12);
         Assert.InRange(damage[1], 2, 3);
         Assert.Equal(1, damage[2]);
+
+        TestScene.Hold(0.5f);
+        enemies = InFront(scene, 0.4f, 0.8f);
+        health = enemies.Select(enemy => enemy.Health).ToArray();
+        TestScene.Hold(0.2f, KeyCode.E);
+        TestScene.Hold(0.6f);
+        damage = enemies.Select((enemy, i) => health[i] - enemy.Health).OrderByDescending(amount => amount).ToArray();
+        Assert.InRange(damage[1], 2, damage[0] / 3);
     }
 
     [Fact]
