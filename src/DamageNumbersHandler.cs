@@ -124,7 +124,7 @@ public sealed class DamageNumbersHandler
 
         Vector2 screenSpacePosition = GetDamageNumberScreenSpacePosition(instancePoint);
 
-        damageNumber.Rect.anchoredPosition = screenSpacePosition;
+        damageNumber.Rect.anchoredPosition = screenSpacePosition + _viewport.anchoredPosition;
         var damageNumberText = damageNumber.Text;
         damageNumberText.text = damage;
         damageNumberText.color = GameSystems.Singleton.DamageTypesHandler.GetDamageTypeColor(damageType);
