@@ -16,7 +16,7 @@ public sealed class LocationData : ScriptableObject
 
         foreach (var data in _enemiesSpawnData)
         {
-            if (randomVal.InRange(data.SpawnRateRange.x, data.SpawnRateRange.y))
+            if (randomVal.InRange(data.SpawnRateRange.x, data.SpawnRateRange.y) && aliveCount[data.NPCData] < data.MaxAlive)
             {
                 return data.NPCData;
             }

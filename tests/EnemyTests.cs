@@ -109,7 +109,7 @@ public class EnemyTests
         var location = GameSystems.Singleton.LocationData;
         var spawnData = (LocationData.EnemySpawnData[])typeof(LocationData)
             .GetField("_enemiesSpawnData", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(location);
-        var counts = new Dictionary<NPCData, int>();
+        var counts = scene.EnemyTypes.ToDictionary(type => type, type => 0);
 
         EngineHost.SetField(spawnData[0], "SpawnRateRange", new Vector2(2f, 3f));
         EngineHost.SetField(spawnData[1], "SpawnRateRange", new Vector2(-1f, 2f));
