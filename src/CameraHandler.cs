@@ -45,7 +45,7 @@ public sealed class CameraHandler : MonoBehaviour
 	private void Start()
 	{
 		CameraSetup.Setup(_camera);
-		UtilityMethods.SnapToPixelGrid(base.transform);
+		transform.SnapToPixelGrid();
 	}
 
 	private void SetUpTracking()

@@ -29,9 +29,7 @@ public sealed class CameraShakeHandler
 		});
 		UtilityMethods.ExecuteUponExpressionIsTrue(() => GameSystems.Singleton != null && GameSystems.Singleton.StateMachineHandler != null, delegate
 		{
-			State.StateUpdateEvent obj = UpdateShake;
-			State state = GameSystems.Singleton.StateMachineHandler.TryGetState("GameCycle");
-			state.OnUpdate += obj;
+			GameSystems.Singleton.StateMachineHandler.TryGetState("GameCycle").OnUpdate += UpdateShake;
 		});
 	}
 
@@ -47,7 +45,7 @@ public sealed class CameraShakeHandler
 
 	private void UpdateShake()
 	{
-		if (!(_elapsedTime >= _duration))
+		if (_elapsedTime < _duration)
 		{
 			_elapsedTime += Time.deltaTime;
 			Vector3 randomDirection = new Vector3
@@ -56,7 +54,7 @@ public sealed class CameraShakeHandler
 				y = Random.Range(-1f, 1f),
 				z = Random.Range(-1f, 1f)
 			};
-			randomDirection = ((!(_elapsedTime < _duration)) ? Vector3.zero : (randomDirection.normalized * Magnitude));
+			randomDirection = _elapsedTime < _duration ? randomDirection.normalized * Magnitude : Vector3.zero;
 			_trackingHandler.ExternalOffset = randomDirection;
 		}
 	}

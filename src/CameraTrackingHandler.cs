@@ -49,9 +49,7 @@ public sealed class CameraTrackingHandler
 		ExternalOffset = Vector3.zero;
 		UtilityMethods.ExecuteUponExpressionIsTrue(() => GameSystems.Singleton != null, delegate
 		{
-			State.StateUpdateEvent obj = UpdateCameraPosition;
-			State state = GameSystems.Singleton.StateMachineHandler.TryGetState("GameCycle");
-			state.OnLateUpdate += obj;
+			GameSystems.Singleton.StateMachineHandler.TryGetState("GameCycle").OnLateUpdate += UpdateCameraPosition;
 		});
 	}
 
@@ -59,7 +57,7 @@ public sealed class CameraTrackingHandler
 	{
 		TrackedObject trackedObject = _trackedObjects[0];
 		Vector3 objectPosition = trackedObject.Transform.position - trackedObject.Offset;
-		return new Vector3(_originalCameraPosition.x + objectPosition.x, _originalCameraPosition.y + objectPosition.y, _originalCameraPosition.z + objectPosition.z);
+		return _originalCameraPosition + objectPosition;
 	}
 
 	private void UpdateCameraPosition()
@@ -69,7 +67,7 @@ public sealed class CameraTrackingHandler
 			return;
 		}
 		Vector3 trackingPosition = GetTrackedPosition();
-		Vector3 newVirtualWorldPosition = Vector3.Slerp(_virtualCameraPosition, trackingPosition, 3f * Time.deltaTime);
+		Vector3 newVirtualWorldPosition = Vector3.Slerp(_virtualCameraPosition, trackingPosition, _smoothDamp * Time.deltaTime);
 		if (_deadZoneActive && CameraInsideDeadZone(_camera.transform.position, trackingPosition) && ExternalOffset == Vector3.zero)
 		{
 			return;
@@ -77,13 +75,13 @@ public sealed class CameraTrackingHandler
 		_deadZoneActive = false;
 		Vector3 directionToMove = newVirtualWorldPosition - _camera.transform.position;
 		float pixelSize = CameraHandler.Singleton.PixelSize * 2f;
-		Vector3 num = _camera.transform.InverseTransformDirection(directionToMove) / pixelSize;
-		num.x = Mathf.RoundToInt(num.x);
-		num.y = Mathf.RoundToInt(num.y);
-		num.z = Mathf.RoundToInt(num.z);
+		Vector3 pixelSteps = _camera.transform.InverseTransformDirection(directionToMove) / pixelSize;
+		pixelSteps.x = Mathf.RoundToInt(pixelSteps.x);
+		pixelSteps.y = Mathf.RoundToInt(pixelSteps.y);
+		pixelSteps.z = Mathf.RoundToInt(pixelSteps.z);
 		_virtualCameraPosition = newVirtualWorldPosition;
-		_camera.transform.position += _camera.transform.right * num.x * pixelSize + _camera.transform.up * num.y * pixelSize + _camera.transform.forward * num.z * pixelSize;
-		if (Mathf.Abs(Vector3.Distance(_camera.transform.position, trackingPosition)) <= 0.25f)
+		_camera.transform.position += _camera.transform.right * pixelSteps.x * pixelSize + _camera.transform.up * pixelSteps.y * pixelSize + _camera.transform.forward * pixelSteps.z * pixelSize;
+		if (Mathf.Abs(Vector3.Distance(_camera.transform.position, trackingPosition)) <= _catchUpZone)
 		{
 			_deadZoneActive = true;
 		}
@@ -92,11 +90,11 @@ public sealed class CameraTrackingHandler
 
 	private bool CameraInsideDeadZone(Vector3 currentPosition, Vector3 trackingPosition)
 	{
-		if (Mathf.Abs(currentPosition.x - trackingPosition.x) >= 1f)
+		if (Mathf.Abs(currentPosition.x - trackingPosition.x) >= _deadZoneHorizontal)
 		{
 			return false;
 		}
-		if (Mathf.Abs(currentPosition.z - trackingPosition.z) >= 1f)
+		if (Mathf.Abs(currentPosition.z - trackingPosition.z) >= _deadZoneVertical)
 		{
 			return false;
 		}
@@ -108,16 +106,14 @@ public sealed class CameraTrackingHandler
 		Vector3 difference = _virtualCameraPosition - _camera.transform.position + ExternalOffset;
 		float pixelSize = CameraHandler.Singleton.PixelSize;
 		float compensationX = difference.x / pixelSize * 3f;
-		float num = difference.y * 2f;
-		float num2 = difference.z * 1.1547005f;
-		float compensationY = (num + num2) / pixelSize * 1.5f;
+		float compensationY = (difference.y * 2f + difference.z * 1.1547005f) / pixelSize * 1.5f;
 		_viewport.anchoredPosition = new Vector2(0f - compensationX, 0f - compensationY);
 	}
 
 	public void AddTracking(Transform transform, Vector3 offset)
 	{
 		TrackedObject newTracked = new TrackedObject(transform, offset);
-		TrackedObject sameTracked = _trackedObjects.Find((TrackedObject tracked) => tracked.Transform == transform);
+		TrackedObject sameTracked = _trackedObjects.Find(tracked => tracked.Transform == transform);
 		if (sameTracked != null)
 		{
 			Debug.LogWarning("Transform " + transform.name + " is already being tracked!");
@@ -130,7 +126,7 @@ public sealed class CameraTrackingHandler
 
 	public void RemoveTracking(Transform transform)
 	{
-		TrackedObject sameTracked = _trackedObjects.Find((TrackedObject tracked) => tracked.Transform == transform);
+		TrackedObject sameTracked = _trackedObjects.Find(tracked => tracked.Transform == transform);
 		if (sameTracked == null)
 		{
 			Debug.LogWarning("Transform " + transform.name + " is not being tracked!");
