@@ -59,55 +59,55 @@ public sealed class BindingsData
 	public Dictionary<int, ActionBind> ActionBindings { get; } = new Dictionary<int, ActionBind>
 	{
 		{
-			0,
+			(int)Actions.MoveLeft,
 			new ActionBind(KeyCode.LeftArrow)
 		},
 		{
-			1,
+			(int)Actions.MoveRight,
 			new ActionBind(KeyCode.RightArrow)
 		},
 		{
-			2,
+			(int)Actions.MoveUp,
 			new ActionBind(KeyCode.UpArrow)
 		},
 		{
-			3,
+			(int)Actions.MoveDown,
 			new ActionBind(KeyCode.DownArrow)
 		},
 		{
-			4,
+			(int)Actions.Ability_NormalAttack,
 			new ActionBind(KeyCode.Space)
 		},
 		{
-			5,
+			(int)Actions.Ability_Secondary,
 			new ActionBind(KeyCode.LeftShift)
 		},
 		{
-			6,
+			(int)Actions.Ability_ActiveAbility1,
 			new ActionBind(KeyCode.W)
 		},
 		{
-			7,
+			(int)Actions.Ability_ActiveAbility2,
 			new ActionBind(KeyCode.E)
 		},
 		{
-			8,
+			(int)Actions.Ability_StanceSwitchActiveAbility,
 			new ActionBind(KeyCode.Q)
 		},
 		{
-			9,
+			(int)Actions.Ability_UltimateActiveAbility,
 			new ActionBind(KeyCode.R)
 		},
 		{
-			10,
+			(int)Actions.MenuToggle_Inventory,
 			new ActionBind(KeyCode.I)
 		},
 		{
-			11,
+			(int)Actions.MenuToggle_Pause,
 			new ActionBind(KeyCode.Escape)
 		},
 		{
-			12,
+			(int)Actions.MenuToggle_LevelUp,
 			new ActionBind(KeyCode.K)
 		}
 	};
