@@ -37,7 +37,7 @@ public sealed class LeavesVFXChunksGenerator : MonoBehaviour
 		if (_projectionHandler.ReadMode)
 		{
 			_projectionHandler.ReadAndStartProjection();
-			Object.DestroyImmediate(this);
+			DestroyImmediate(this);
 		}
 		else
 		{
@@ -52,8 +52,7 @@ public sealed class LeavesVFXChunksGenerator : MonoBehaviour
 		positions = new List<Vector3>();
 		normals = new List<Vector3>();
 		Mesh leavesMesh = GetLeavesMesh(_treeGameObject);
-		Transform[] treesPositions = _treesPositions;
-		foreach (Transform treePosition in treesPositions)
+		foreach (Transform treePosition in _treesPositions)
 		{
 			Vector3 treeTopWorldPosition = treePosition.position + _positionOffset;
 			CalculateLeavesPositionsAndNormals(in positions, in normals, leavesMesh, treeTopWorldPosition);
@@ -62,10 +61,8 @@ public sealed class LeavesVFXChunksGenerator : MonoBehaviour
 
 	private Mesh GetLeavesMesh(GameObject tree)
 	{
-		MeshFilter[] array = tree.GetComponentsInChildren<MeshFilter>();
-		for (int i = 0; i < array.Length; i++)
+		foreach (MeshFilter meshFilter in tree.GetComponentsInChildren<MeshFilter>())
 		{
-			MeshFilter meshFilter = array[i];
 			if (meshFilter.gameObject.CompareTag("LeavesMesh"))
 			{
 				return meshFilter.sharedMesh;
@@ -75,22 +72,21 @@ public sealed class LeavesVFXChunksGenerator : MonoBehaviour
 		return null;
 	}
 
-	private void CalculateLeavesPositionsAndNormals(in List<Vector3> positions, in List<Vector3> normals, Mesh leavesMeshFilter, Vector3 worldPosition)
+	private void CalculateLeavesPositionsAndNormals(in List<Vector3> positions, in List<Vector3> normals, Mesh leavesMesh, Vector3 worldPosition)
 	{
 		List<Vector3> localLeavesPositions = new List<Vector3>();
-		int[] triangles = leavesMeshFilter.triangles;
-		Vector3 prefabWorldPosition = worldPosition;
+		int[] triangles = leavesMesh.triangles;
 		for (int v = 0; v < triangles.Length; v += 3)
 		{
-			Vector3 p0 = leavesMeshFilter.vertices[triangles[v]];
-			Vector3 p = leavesMeshFilter.vertices[triangles[v + 1]];
-			Vector3 p2 = leavesMeshFilter.vertices[triangles[v + 2]];
-			Vector3 localOrigin = ((p0 + p + p2) / 3f * _scale.x + prefabWorldPosition);
-			UtilityMethods.SnapToPixelGrid(ref localOrigin);
+			Vector3 p0 = leavesMesh.vertices[triangles[v]];
+			Vector3 p1 = leavesMesh.vertices[triangles[v + 1]];
+			Vector3 p2 = leavesMesh.vertices[triangles[v + 2]];
+			Vector3 leafPosition = (p0 + p1 + p2) / 3f * _scale.x + worldPosition;
+			leafPosition.SnapToPixelGrid();
 			bool isSpaced = true;
 			foreach (Vector3 pos in localLeavesPositions)
 			{
-				if (UtilityMethods.FastDistance(pos, localOrigin) <= _minLeavesDistance)
+				if (UtilityMethods.FastDistance(pos, leafPosition) <= _minLeavesDistance)
 				{
 					isSpaced = false;
 					break;
@@ -98,12 +94,12 @@ public sealed class LeavesVFXChunksGenerator : MonoBehaviour
 			}
 			if (isSpaced)
 			{
-				localLeavesPositions.Add(localOrigin);
-				positions.Add(localOrigin);
-				Vector3 p3 = leavesMeshFilter.normals[triangles[v]];
-				Vector3 p4 = leavesMeshFilter.normals[triangles[v + 1]];
-				Vector3 p7 = leavesMeshFilter.normals[triangles[v + 2]];
-				Vector3 normalsCenter = (p3 + p4 + p7) / 3f;
+				localLeavesPositions.Add(leafPosition);
+				positions.Add(leafPosition);
+				Vector3 n0 = leavesMesh.normals[triangles[v]];
+				Vector3 n1 = leavesMesh.normals[triangles[v + 1]];
+				Vector3 n2 = leavesMesh.normals[triangles[v + 2]];
+				Vector3 normalsCenter = (n0 + n1 + n2) / 3f;
 				normals.Add(normalsCenter);
 			}
 		}
@@ -117,9 +113,9 @@ public sealed class LeavesVFXChunksGenerator : MonoBehaviour
 			for (float x = _chunksAreaStartPoint.x; x <= _chunksAreaEndPoint.x; x += _chunkStep.x)
 			{
 				Vector2 chunkCenter = new Vector2(x, y);
-				Vector2 ghalfSize = _chunkSize / 2f;
-				Vector2 chunkBorderStart = chunkCenter - ghalfSize;
-				Vector2 chunkBorderEnd = chunkCenter + ghalfSize;
+				Vector2 halfSize = _chunkSize / 2f;
+				Vector2 chunkBorderStart = chunkCenter - halfSize;
+				Vector2 chunkBorderEnd = chunkCenter + halfSize;
 				List<Vector3> leavesPositions = new List<Vector3>();
 				List<Vector3> leavesNormals = new List<Vector3>();
 				for (int i = 0; i < positions.Count; i++)
