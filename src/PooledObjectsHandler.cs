@@ -27,78 +27,71 @@ public sealed class PooledObjectsHandler : MonoBehaviour
 		UtilityMethods.ExecuteUponExpressionIsTrue(() => PlayerCharacterHandler.Singleton != null && GameSystems.Singleton != null && GameSystems.Singleton.StateMachineHandler != null, delegate
 		{
 			_playerTransform = PlayerCharacterHandler.Singleton.transform;
-			State.StateUpdateEvent obj = RenderChunk;
-			State state = GameSystems.Singleton.StateMachineHandler.TryGetState("GameCycle");
-			state.OnFixedUpdate += obj;
+			GameSystems.Singleton.StateMachineHandler.TryGetState("GameCycle").OnFixedUpdate += RenderChunk;
 		});
 	}
 
 	private void InitializePool()
 	{
 		_projectorsMap = new Dictionary<GameObject, Transform>();
-		GameObject[] pooledObjects = _pooledObjects;
-		for (int i = 0; i < pooledObjects.Length; i++)
+		foreach (GameObject go in _pooledObjects)
 		{
-			GameObject go = pooledObjects[i];
 			_projectorsMap.Add(go, null);
-			go.SetActive(value: false);
+			go.SetActive(false);
 		}
 	}
 
 	private void InitializeRenderCheckQueue()
 	{
 		_positionRenderCheckQueue = new Queue<Transform>();
-		Transform[] projectionPositions = _projectionPositions;
-		foreach (Transform t in projectionPositions)
+		foreach (Transform projectionPosition in _projectionPositions)
 		{
-			_positionRenderCheckQueue.Enqueue(t);
+			_positionRenderCheckQueue.Enqueue(projectionPosition);
 		}
 	}
 
 	private void RenderChunk()
 	{
-		GameObject[] pooledObjects = _pooledObjects;
-		foreach (GameObject go in pooledObjects)
+		foreach (GameObject go in _pooledObjects)
 		{
 			if (go.activeSelf && Vector3.Distance(go.transform.position, _playerTransform.position) > _renderDistance)
 			{
-				go.SetActive(value: false);
+				go.SetActive(false);
 				_projectorsMap[go] = null;
 			}
 		}
 		for (int i = 0; i < _renderCheckChunkSize; i++)
 		{
-			Transform t2 = _positionRenderCheckQueue.Dequeue();
-			if (_projectorsMap.ContainsValue(t2))
+			Transform projectionPosition = _positionRenderCheckQueue.Dequeue();
+			if (_projectorsMap.ContainsValue(projectionPosition))
 			{
-				_positionRenderCheckQueue.Enqueue(t2);
+				_positionRenderCheckQueue.Enqueue(projectionPosition);
 				continue;
 			}
-			if (Vector3.Distance(t2.position, _playerTransform.position) <= _renderDistance)
+			if (Vector3.Distance(projectionPosition.position, _playerTransform.position) <= _renderDistance)
 			{
-				GameObject go2 = UnPoolObject();
-				if (go2 == null)
+				GameObject pooledObject = UnPoolObject();
+				if (pooledObject == null)
 				{
 					Debug.LogError("Couldn't un-pool " + _pooledObjects[0] + ". Expand pool!");
-					_positionRenderCheckQueue.Enqueue(t2);
+					_positionRenderCheckQueue.Enqueue(projectionPosition);
 					continue;
 				}
-				go2.transform.position = t2.position;
-				_projectorsMap[go2] = t2;
+				pooledObject.transform.position = projectionPosition.position;
+				_projectorsMap[pooledObject] = projectionPosition;
 			}
-			_positionRenderCheckQueue.Enqueue(t2);
+			_positionRenderCheckQueue.Enqueue(projectionPosition);
 		}
 	}
 
 	private GameObject UnPoolObject()
 	{
-		GameObject[] pooledObjects = _pooledObjects;
-		foreach (GameObject gameObject in pooledObjects)
+		foreach (GameObject pooledObject in _pooledObjects)
 		{
-			if (!gameObject.activeSelf)
+			if (!pooledObject.activeSelf)
 			{
-				gameObject.SetActive(value: true);
-				return gameObject;
+				pooledObject.SetActive(true);
+				return pooledObject;
 			}
 		}
 		return null;
