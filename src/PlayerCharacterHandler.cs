@@ -70,13 +70,13 @@ public sealed class PlayerCharacterHandler : Unit, IMoving, ISpriteGraphics, ICh
 		PlayerActiveAbilityHandler = new PlayerActiveAbilityHandler(this);
 		PlayerActiveAbilityHandler.OnAbilityCastStarted += delegate
 		{
-			base.StateMachineHandler.SetState("AbilityCast");
+			StateMachineHandler.SetState("AbilityCast");
 		};
 		PlayerActiveAbilityHandler.OnAbilityCastFinished += delegate
 		{
-			base.StateMachineHandler.SetState("Controlled");
+			StateMachineHandler.SetState("Controlled");
 		};
-		MovementHandler = new UnitMovementHandler(GetComponent<Rigidbody>(), base.StateMachineHandler.TryGetState("Controlled"), base.StateMachineHandler, this);
+		MovementHandler = new UnitMovementHandler(GetComponent<Rigidbody>(), StateMachineHandler.TryGetState("Controlled"), StateMachineHandler, this);
 		GraphicsHandler.Initialize(this);
 	}
 }

@@ -43,14 +43,14 @@ public sealed class TreesPositionsGenerator : MonoBehaviour
 				{
 					offsetVector = offsetVector.normalized * _minOffsetMagnitude;
 				}
-				Vector2 localPosition = new Vector2(_step.x * (float)col + _step.x / 2f + offsetVector.x, _step.y * (float)row + _step.y / 2f + offsetVector.y);
+				Vector2 localPosition = new Vector2(_step.x * col + _step.x / 2f + offsetVector.x, _step.y * row + _step.y / 2f + offsetVector.y);
 				Vector2 finalPosition = _treesAreaStartPoint + localPosition;
 				generatedPositions.Add(new Vector3(finalPosition.x, 0f, finalPosition.y));
 			}
 		}
 		foreach (Vector3 position in generatedPositions)
 		{
-			Object.Instantiate(_debugInstance, base.transform, worldPositionStays: true).transform.position = position;
+			Instantiate(_debugInstance, transform, worldPositionStays: true).transform.position = position;
 		}
 	}
 }
