@@ -308,25 +308,25 @@ public sealed class CainBlazingCrescentActiveAbility : BaseActiveAbility
 
             int damage = _owner.Damage;
             
-            float fireDamageMultiplier = damage * UtilityMethods.Remap(charge, _minChargeToRelease, _maxCharge, _chargeToFireDamageMultiplierMap.x, _chargeToFireDamageMultiplierMap.y) * damageMultiplier;
+            float fireDamage = damage * UtilityMethods.Remap(charge, _minChargeToRelease, _maxCharge, _chargeToFireDamageMultiplierMap.x, _chargeToFireDamageMultiplierMap.y) * damageMultiplier;
             
-            int roundedFireDamageMultiplier = Mathf.CeilToInt(fireDamageMultiplier);
+            int roundedFireDamage = Mathf.CeilToInt(fireDamage);
 
-            if(roundedFireDamageMultiplier < 1)
+            if(roundedFireDamage < 1)
             {
-                roundedFireDamageMultiplier = 1;
+                roundedFireDamage = 1;
             }
             
-            float physicalDamageMultiplier = damage * UtilityMethods.Remap(charge, _minChargeToRelease, _maxCharge, _chargeToPhysicalDamageMultiplierMap.x, _chargeToPhysicalDamageMultiplierMap.y) * damageMultiplier;
+            float physicalDamage = damage * UtilityMethods.Remap(charge, _minChargeToRelease, _maxCharge, _chargeToPhysicalDamageMultiplierMap.x, _chargeToPhysicalDamageMultiplierMap.y) * damageMultiplier;
             
-            int roundedPhysicalDamageMultiplier = Mathf.CeilToInt(physicalDamageMultiplier);
+            int roundedPhysicalDamage = Mathf.CeilToInt(physicalDamage);
 
-            if(roundedPhysicalDamageMultiplier < 1)
+            if(roundedPhysicalDamage < 1)
             {
-                roundedPhysicalDamageMultiplier = 1;
+                roundedPhysicalDamage = 1;
             }
 
-            bool damageApplied = hitUnit.TryApplyDamage(roundedPhysicalDamageMultiplier, DamageTypesHandler.DamageType.Physical);
+            bool damageApplied = hitUnit.TryApplyDamage(roundedPhysicalDamage, DamageTypesHandler.DamageType.Physical);
 
             if(damageApplied)
             {
@@ -335,14 +335,14 @@ public sealed class CainBlazingCrescentActiveAbility : BaseActiveAbility
                 
                 if(charged)
                 {
-                    hitUnit.TryApplyDamage(roundedFireDamageMultiplier, DamageTypesHandler.DamageType.Fire, skipEffect: true);
+                    hitUnit.TryApplyDamage(roundedFireDamage, DamageTypesHandler.DamageType.Fire, skipEffect: true);
                 }
             }
         }
 
         if(damageDealt)
         {
-            float impactShakeInterpolant = (float)unitsDamaged / (float)_unitsToMaxImpactShake;
+            float impactShakeInterpolant = (float)unitsDamaged / _unitsToMaxImpactShake;
             
             if(impactShakeInterpolant > 1f)
             {

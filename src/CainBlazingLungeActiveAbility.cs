@@ -193,9 +193,7 @@ public class CainBlazingLungeActiveAbility : BaseActiveAbility
 
         OnInterrupted += cancelStep;
 
-        float duration = step.Duration;
-
-        DelayedCallback abilityEndedCallback = new(Time.fixedTime + duration, typeFixed: true);
+        DelayedCallback abilityEndedCallback = new(Time.fixedTime + step.Duration, typeFixed: true);
         abilityEndedCallback.OnTriggered += cancelStep;
     }
 
@@ -297,27 +295,27 @@ public class CainBlazingLungeActiveAbility : BaseActiveAbility
 
             int damage = _owner.Damage;
             
-            float fireDamageMultiplier = damage * UtilityMethods.Remap(charge, _minChargeToRelease, _maxCharge, _chargeToFireDamageMultiplierMap.x, _chargeToFireDamageMultiplierMap.y) * damageMultiplier;
+            float fireDamage = damage * UtilityMethods.Remap(charge, _minChargeToRelease, _maxCharge, _chargeToFireDamageMultiplierMap.x, _chargeToFireDamageMultiplierMap.y) * damageMultiplier;
             
-            int roundedFireDamageMultiplier = Mathf.CeilToInt(fireDamageMultiplier);
-
-            if(roundedFireDamageMultiplier < 1)
-            {
-                roundedFireDamageMultiplier = 1;
-            }
-            
-            float piercingDamageMultiplier = damage * UtilityMethods.Remap(charge, _minChargeToRelease, _maxCharge, _chargeToPiercingDamageMultiplierMap.x, _chargeToPiercingDamageMultiplierMap.y) * damageMultiplier;
-            
-            int roundedFireDamage = Mathf.CeilToInt(piercingDamageMultiplier);
+            int roundedFireDamage = Mathf.CeilToInt(fireDamage);
 
             if(roundedFireDamage < 1)
             {
                 roundedFireDamage = 1;
             }
             
+            float piercingDamage = damage * UtilityMethods.Remap(charge, _minChargeToRelease, _maxCharge, _chargeToPiercingDamageMultiplierMap.x, _chargeToPiercingDamageMultiplierMap.y) * damageMultiplier;
+            
+            int roundedPiercingDamage = Mathf.CeilToInt(piercingDamage);
+
+            if(roundedPiercingDamage < 1)
+            {
+                roundedPiercingDamage = 1;
+            }
+            
             DamageTypesHandler.DamageType damageType = charged ? DamageTypesHandler.DamageType.Physical | DamageTypesHandler.DamageType.Piercing : DamageTypesHandler.DamageType.Physical;
 
-            bool damageApplied = hitUnit.TryApplyDamage(roundedFireDamage, damageType: damageType);
+            bool damageApplied = hitUnit.TryApplyDamage(roundedPiercingDamage, damageType: damageType);
 
             if(damageApplied)
             {
@@ -326,14 +324,14 @@ public class CainBlazingLungeActiveAbility : BaseActiveAbility
 
                 if(charged)
                 {
-                    hitUnit.TryApplyDamage(roundedFireDamageMultiplier, DamageTypesHandler.DamageType.Fire, skipEffect: true);
+                    hitUnit.TryApplyDamage(roundedFireDamage, DamageTypesHandler.DamageType.Fire, skipEffect: true);
                 }
             }
         }
 
         if(damageDealt)
         {
-            float impactShakeInterpolant = (float)unitsDamaged / (float)_unitsToMaxImpactShake;
+            float impactShakeInterpolant = (float)unitsDamaged / _unitsToMaxImpactShake;
             
             if(impactShakeInterpolant > 1f)
             {
