@@ -42,11 +42,11 @@ public static class DefaultMeleeNPCBehaviour
 
         Vector2 semiVector = vectorBetweenThemAndPlayer / 2;
 
-        const float number = 90;
+        const float rightAngle = 90;
 
 
         Vector2 perpendicularSemiVector = semiVector;
-        perpendicularSemiVector.RotateDegrees(number);
+        perpendicularSemiVector.RotateDegrees(rightAngle);
         perpendicularSemiVector *= vectorBetweenThemAndPlayer.x / vectorBetweenThemAndPlayer.y;
 
 
@@ -108,11 +108,11 @@ public static class DefaultMeleeNPCBehaviour
 
         Vector2 semiVector = vectorBetweenThemAndPlayer / 2;
 
-        const float number = 90;
+        const float rightAngle = 90;
 
 
         Vector2 perpendicularSemiVector = semiVector;
-        perpendicularSemiVector.RotateDegrees(number);
+        perpendicularSemiVector.RotateDegrees(rightAngle);
         perpendicularSemiVector *= vectorBetweenThemAndPlayer.x / vectorBetweenThemAndPlayer.y;
 
 
