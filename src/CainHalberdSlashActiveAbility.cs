@@ -299,7 +299,7 @@ public sealed class CainHalberdSlashActiveAbility : BaseActiveAbility
             var hitBox = _hitBoxCollidersInstances[i];
             var offset = _hitBoxOffsets[i];
             // Mirrors the offset's x when the sprite faces left, just as the VFX offset does.
-            var newOffset = _owner.GraphicsHandler.SpriteRenderer.flipX == false ? new Vector3(offset.x, offset.y, offset.z) : new Vector3(-offset.x, offset.y, offset.z);
+            var newOffset = _owner.GraphicsHandler.SpriteRenderer.flipX == false ? offset : new Vector3(-offset.x, offset.y, offset.z);
             hitBox.transform.position = _owner.transform.position + newOffset;
         }
     }

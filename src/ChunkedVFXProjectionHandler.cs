@@ -45,10 +45,10 @@ public sealed class ChunkedVFXProjectionHandler : MonoBehaviour
     {
         InitializeVFXGraph();
 
-        var globalTypeFields = JsonUtility.FromJson<GlobalTextureFieldsContainer>(_globalTextureFieldsJSON.text);
+        var globalTextureFields = JsonUtility.FromJson<GlobalTextureFieldsContainer>(_globalTextureFieldsJSON.text);
 
-        int globalCount = globalTypeFields.globalCount;
-        int globalDepth = globalTypeFields.globalDepth;
+        int globalCount = globalTextureFields.globalCount;
+        int globalDepth = globalTextureFields.globalDepth;
 
         foreach (var graph in _vfxGraphs)
         {

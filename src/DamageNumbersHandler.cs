@@ -79,7 +79,7 @@ public sealed class DamageNumbersHandler
 
         for (int i = 0; i < _poolCapacity; i++)
         {
-            var instance = UnityEngine.Object.Instantiate(_damageNumberPrefab, _parent, true); ;
+            var instance = UnityEngine.Object.Instantiate(_damageNumberPrefab, _parent, true);
             var instanceRect = instance.GetComponent<RectTransform>();
             var instanceText = instance.GetComponent<TextMeshProUGUI>();
             var poolObject = new DamageNumber(instanceRect, instanceText);
@@ -177,9 +177,8 @@ public sealed class DamageNumbersHandler
                 pooledObject.Icon.color = new Color(1f, 1f, 1f, alpha);
 
                 var screenSpacePosition = GetDamageNumberScreenSpacePosition(pooledObject.InitialPosition + yOffset);
-                var viewportOffeset = new Vector2(_viewport.anchoredPosition.x, _viewport.anchoredPosition.y);
 
-                pooledObject.Rect.anchoredPosition = screenSpacePosition + viewportOffeset;
+                pooledObject.Rect.anchoredPosition = screenSpacePosition + _viewport.anchoredPosition;
             }
         }
     }
